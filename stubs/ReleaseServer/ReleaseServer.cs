@@ -52,7 +52,7 @@ public static class ReleaseServer
                 var name = c.Request.Url.AbsolutePath["/download/".Length..];
                 var path = Path.Combine(dir, name);
                 // What is on disk at each request is what is served.
-                if (name.Length > 0 && !name.Contains('/') && name != ".." && File.Exists(path))
+                if (name.Length > 0 && !name.Contains('/') && File.Exists(path))
                 {
                     var bytes = File.ReadAllBytes(path);
                     c.Response.ContentLength64 = bytes.Length;
