@@ -62,7 +62,8 @@ sealed class Install : IDisposable
     // Runs the updater as a user starts it; Log holds this run's updater.log and what it printed.
     public (int Code, string Log, string Args) Start(params string[] args)
     {
-        File.Delete(Path.Combine(App, "updater.log")); File.Delete(ArgsFile);
+        var logFile = Path.Combine(App, "updater.log");
+        File.Delete(logFile); File.Delete(ArgsFile);
         var psi = new ProcessStartInfo("mono") { WorkingDirectory = App, RedirectStandardOutput = true, RedirectStandardError = true };
         psi.ArgumentList.Add(Path.Combine(App, "LanreNia-Updater.exe"));
         foreach (var a in args) psi.ArgumentList.Add(a);
@@ -71,7 +72,7 @@ sealed class Install : IDisposable
         using var p = Process.Start(psi);
         var printed = p.StandardOutput.ReadToEndAsync(); var errors = p.StandardError.ReadToEnd();
         p.WaitForExit();
-        var log = File.Exists(Path.Combine(App, "updater.log")) ? File.ReadAllText(Path.Combine(App, "updater.log")) : "";
+        var log = File.Exists(logFile) ? File.ReadAllText(logFile) : "";
         // The stand-in runtime is started, not awaited: give it a moment to write its arguments.
         for (int i = 0; i < 50 && p.ExitCode == 0 && !File.Exists(ArgsFile); i++) Thread.Sleep(100);
         return (p.ExitCode, log + printed.Result + errors, File.Exists(ArgsFile) ? File.ReadAllText(ArgsFile).Trim() : null);
