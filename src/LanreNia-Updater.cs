@@ -460,8 +460,9 @@ internal static class Updater
         Progress("Starting LanreNia...", 1, 1);
         var psi = new ProcessStartInfo(java);
         // The client's user.home is set to Home(), so it finds the CyviRix folder installed
-        // there.
-        psi.Arguments = "-Duser.home=\"" + Home() + "\" -jar \"" + JarPath(r) + "\"";
+        // there. Trailing backslashes are doubled, so a home such as C:\ does not escape the
+        // closing quote.
+        psi.Arguments = "-Duser.home=\"" + Regex.Replace(Home(), @"\\+$", "$0$0") + "\" -jar \"" + JarPath(r) + "\"";
         psi.WorkingDirectory = Root; psi.UseShellExecute = false;
         var p = Process.Start(psi); Check(p != null, "Launch failed");
         try { File.WriteAllText(Path.Combine(Root, "last-launch.pid"), p.Id.ToString()); } catch { }

@@ -12,7 +12,8 @@ sealed class Install : IDisposable
 {
     public readonly string Dir = Directory.CreateTempSubdirectory("lanrenia").FullName;
     public string App => Path.Combine(Dir, "updater");
-    public string Home => Path.Combine(Dir, "home");
+    public string HomeName = "home";
+    public string Home => Path.Combine(Dir, HomeName);
     public string Rel => Path.Combine(Dir, "release");
     public string ArgsFile => Path.Combine(App, "javaw.args");
     readonly HttpListener server;

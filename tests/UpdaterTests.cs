@@ -10,10 +10,13 @@ public class UpdaterTests
 {
     static string Hex(string path) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
 
-    [Fact]
-    public void FirstRunInstallsAndLaunches()
+    // A home ending in a backslash (a drive root on Windows) must not swallow the closing quote.
+    [Theory]
+    [InlineData("home")]
+    [InlineData("home\\")]
+    public void FirstRunInstallsAndLaunches(string home)
     {
-        using var i = new Install();
+        using var i = new Install { HomeName = home };
         var envelope = i.Publish("1.2.3", 34, 1);
         var hash = Hex(Path.Combine(i.Rel, "LanreNia-1.2.3.jar"));
         var run = i.Start();
