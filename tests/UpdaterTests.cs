@@ -1,15 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Xunit;
 
 public class UpdaterTests
 {
-    static string Hex(string path) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
-
     // A home ending in a backslash (a drive root on Windows) must not swallow the closing quote.
     [Theory]
     [InlineData("home")]
@@ -18,16 +15,16 @@ public class UpdaterTests
     {
         using var i = new Install { HomeName = home };
         var envelope = i.Publish("1.2.3", 34, 1);
-        var hash = Hex(Path.Combine(i.Rel, "LanreNia-1.2.3.jar"));
+        var hash = ReleaseServer.Digest(Path.Combine(i.Rel, "LanreNia-1.2.3.jar"));
         var run = i.Start();
         Assert.Equal(0, run.Code);
         Assert.Matches(@"LAUNCHED pid=\d+ version=1\.2\.3 cache=34", run.Log);
         var jar = Path.Combine(i.App, "versions", "1.2.3-" + hash[..16], "LanreNia-1.2.3.jar");
-        Assert.Equal(hash, Hex(jar));
+        Assert.Equal(hash, ReleaseServer.Digest(jar));
         var live = Path.Combine(i.Home, "CyviRix");
         Assert.Equal("data 34", File.ReadAllText(Path.Combine(live, "main_file_cache.dat")));
         Assert.True(File.Exists(Path.Combine(live, "main_file_cache.idx6")));
-        Assert.Equal(Hex(Path.Combine(i.Rel, "cache-34.zip")), File.ReadAllText(Path.Combine(live, ".lanrenia-cache.sha256")).Trim());
+        Assert.Equal(ReleaseServer.Digest(Path.Combine(i.Rel, "cache-34.zip")), File.ReadAllText(Path.Combine(live, ".lanrenia-cache.sha256")).Trim());
         Assert.Equal(envelope, File.ReadAllBytes(Path.Combine(i.App, "active.signed.json")));
         Assert.Equal("-Duser.home=" + i.Home + " -jar " + jar, run.Args);
     }
@@ -63,7 +60,7 @@ public class UpdaterTests
         Assert.Equal(0, run.Code);
         Assert.Contains("Downloading client...", run.Log);
         Assert.Contains("LAUNCHED", run.Log);
-        Assert.Equal(Hex(Path.Combine(i.Rel, "LanreNia-1.2.3.jar")), Hex(jar));
+        Assert.Equal(ReleaseServer.Digest(Path.Combine(i.Rel, "LanreNia-1.2.3.jar")), ReleaseServer.Digest(jar));
     }
 
     [Fact]
