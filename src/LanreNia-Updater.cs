@@ -246,8 +246,8 @@ internal static class Updater
         {
             var m = z.GetEntry("META-INF/MANIFEST.MF");
             Check(m != null && m.Length < 65536 && z.GetEntry("com/decimate/Client.class") != null, "Invalid client archive");
-            using (var r2 = new StreamReader(m.Open()))
-                Check(Regex.IsMatch(r2.ReadToEnd(), "(?m)^Implementation-Version: " + Regex.Escape(r.version) + "\\r?$"), "Client version mismatch");
+            using (var reader = new StreamReader(m.Open()))
+                Check(Regex.IsMatch(reader.ReadToEnd(), "(?m)^Implementation-Version: " + Regex.Escape(r.version) + "\\r?$"), "Client version mismatch");
         }
     }
 
@@ -290,7 +290,7 @@ internal static class Updater
             Check(names.Contains("main_file_cache.dat"), "Missing main cache");
             for (int i = 0; i < 7; i++) Check(names.Contains("main_file_cache.idx" + i), "Missing cache index");
             var v = zip.GetEntry("cache_version.txt"); Check(v != null && v.Length < 32, "Missing cache version");
-            using (var r2 = new StreamReader(v.Open())) Check(r2.ReadToEnd().Trim() == r.cache.ToString(), "Cache version mismatch");
+            using (var reader = new StreamReader(v.Open())) Check(reader.ReadToEnd().Trim() == r.cache.ToString(), "Cache version mismatch");
         }
     }
 
@@ -369,8 +369,8 @@ internal static class Updater
         if (Directory.Exists(live))
         {
             var old = Path.Combine(home, "CyviRix.prev-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
-            int k = 0; var b = old;
-            while (Directory.Exists(old)) old = b + "-" + (++k);
+            int k = 0; var stem = old;
+            while (Directory.Exists(old)) old = stem + "-" + (++k);
             Directory.Move(live, old);
         }
         Directory.Move(staging, live);
