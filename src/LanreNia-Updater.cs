@@ -402,8 +402,7 @@ internal static class Updater
                 // The offline fallback applies only to network and IO failures, and only when the
                 // installed jar still verifies and its cache is routed. Every other failure is
                 // rethrown.
-                if (TryCheck(() => { CheckJar(old, JarPath(old)); }) &&
-                    CacheRouted(old))
+                if (TryCheck(() => CheckJar(old, JarPath(old))) && CacheRouted(old))
                 {
                     Console.WriteLine("Offline: using local " + old.version);
                     return old;
@@ -492,8 +491,7 @@ internal static class Updater
             // on open and reports the error.
             using (new FileStream(Path.Combine(Root, "updater.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
             {
-                var release = Select(null);
-                Launch(release);
+                Launch(Select(null));
                 return 0;
             }
         }
